@@ -4,6 +4,7 @@ using System.Linq;
 using System.ServiceModel;
 using System.ServiceModel.Web;
 using System.Text;
+using System.Configuration;
 using System.Data.SqlClient;
 using System.Data;
 using System.Web.Script.Serialization;
@@ -15,6 +16,18 @@ namespace Provider_Search
     public class encryptreq
     {
         public string Enc_Data { get; set; }
+    }
+    public class leadstatusreq
+    {
+        public string Enc_Data { get; set; }
+    }
+    public class api<T>
+    {
+        public T request { get; set; }
+        public api(T request)
+        {
+            this.request = request;
+        }
     }
     public class Data
     {
@@ -45,8 +58,8 @@ namespace Provider_Search
             string appId = string.Empty;
 
             APIRequest apicall = new APIRequest();
-            string url = "https://api-uat.insurer.example/banca/decryptapikey";
-            string auth = "https://api-uat.insurer.example/banca/apikeygeneration";
+            string url = ConfigurationManager.AppSettings["decryptapikey"] ?? "https://api-uat.insurer.example/banca/decryptapikey";
+            string auth = ConfigurationManager.AppSettings["apikeygeneration"] ?? "https://api-uat.insurer.example/banca/apikeygeneration";
             string key = "YOUR_ENCRYPTION_KEY";
             content = new JavaScriptSerializer().Serialize(request);
 
