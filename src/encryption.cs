@@ -17,9 +17,8 @@ namespace Provider_Search
     {
         public string Enc_Data { get; set; }
     }
-    public class leadstatusreq
+    public class leadstatusreq : encryptreq
     {
-        public string Enc_Data { get; set; }
     }
     public class api<T>
     {
