@@ -83,7 +83,7 @@ namespace Provider_Search
             apicall.callApi(url, content, ref respstring, appId);
             #endregion
 
-            respstring = respstring.Replace("200_", "");
+            respstring = respstring.StartsWith("200_") ? respstring.Substring(4) : respstring;
 
             return respstring;
         }
@@ -152,7 +152,7 @@ namespace Provider_Search
             catch (Exception ex)
             {
                 Console.WriteLine("Decryption failed: " + ex.Message);
-                return Encoding.UTF8.GetBytes(ex.Message);
+                throw;
             }
         }
 
@@ -204,7 +204,7 @@ namespace Provider_Search
             catch (Exception ex)
             {
                 Console.WriteLine("Decryption failed: " + ex.Message);
-                return ex.Message;
+                throw;
             }
         }
         public Service1()

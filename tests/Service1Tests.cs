@@ -24,10 +24,9 @@ namespace Provider_Search.Tests
         }
 
         [Fact]
-        public void DecryptTextGivesBackTheFailureMessage()
+        public void DecryptTextThrowsWhereTheTextIsNotBase64()
         {
-            string message = Assert.Throws<FormatException>(() => Convert.FromBase64String("not base64!")).Message;
-            Assert.Equal(message, Service1.DecryptText(Key, "not base64!"));
+            Assert.Throws<FormatException>(() => Service1.DecryptText(Key, "not base64!"));
         }
     }
 
